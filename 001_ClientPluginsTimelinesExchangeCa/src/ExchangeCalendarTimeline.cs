@@ -1,0 +1,68 @@
+using Finkit.ManicTime.Plugins.Timelines;
+using System;
+using System.Collections.Concurrent;
+
+namespace ClientPlugins.Timelines.ExchangeCalendar
+{
+    /// <summary>
+    /// Timeline settings kept in the base Properties bag, so each value persists with the timeline
+    /// rather than in fields.
+    /// </summary>
+    public class ExchangeCalendarTimeline : Timeline
+    {
+        public int Color
+        {
+            // Getter and setter read and write keys from different Strings lookups, so a value set
+            // here is only read back if both resolve to the same key.
+            get => GetPropertyValueOrDefault<int>(Strings.GetString(17124));
+            set => base.Properties[Strings.GetString(16666)] = value;
+        }
+
+        public string AccessToken
+        {
+            get => GetPropertyValueOrDefault<string>(Strings.GetString(16673));
+            set => base.Properties[Strings.GetString(16716)] = value;
+        }
+
+        /// <summary>
+        /// Cache bytes are held as int[] here, while Office365Authentication works with byte[].
+        /// </summary>
+        public int[] SerializedTokenCache
+        {
+            get => GetPropertyValueOrDefault<int[]>(Strings.GetString(18079));
+            set => base.Properties[Strings.GetString(18118)] = value;
+        }
+
+        public string ValidUntilUtc
+        {
+            get => GetPropertyValueOrDefault<string>(Strings.GetString(18148));
+            set => base.Properties[Strings.GetString(17948)] = value;
+        }
+
+        public string SerializedTokenCacheFormat
+        {
+            get => GetPropertyValueOrDefault<string>(Strings.GetString(17971));
+            set => base.Properties[Strings.GetString(17998)] = value;
+        }
+
+        public string ExchangeCalendarId
+        {
+            get => GetPropertyValueOrDefault<string>(Strings.GetString(18027));
+            set => base.Properties[Strings.GetString(18337)] = value;
+        }
+
+        public string[] SelectedCalendars
+        {
+            get => GetPropertyValueOrDefault<string[]>(Strings.GetString(18363));
+            set => base.Properties[Strings.GetString(18382)] = value;
+        }
+
+        /// <summary>
+        /// All arguments pass straight to Timeline; this type adds no state of its own.
+        /// </summary>
+        public ExchangeCalendarTimeline(TimelineType timelineType, string typeName, string genericTypeName, Func<Timeline, string> getDefaultDisplayName)
+            : base(timelineType, typeName, genericTypeName, getDefaultDisplayName)
+        {
+        }
+    }
+}
