@@ -1,10 +1,10 @@
-using Oblatix.ManicTime.Client.Timelines.Messaging;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Client.Timelines.Messaging;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.Helpers;
 using ManicTime.Office365Calendar;
 using ManicTime.Office365Calendar.Models;
 using System.Linq;
-using Oblatix.ManicTime.Client.Main.Logic;
+using Finkit.ManicTime.Client.Main.Logic;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar;
 
