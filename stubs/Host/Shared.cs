@@ -1,0 +1,90 @@
+// Host stand-in: shared helpers of the host that the plug-ins call.
+namespace Finkit.ManicTime.Shared
+{
+    /// <summary>
+    /// A bounded cache: at most <c>capacity</c> entries (the least recently used goes first), and an
+    /// entry older than <c>expiry</c> is gone; with <c>slidingExpiration</c> a read makes it young again.
+    /// </summary>
+    public class LruCache<TKey, TValue>
+    {
+        private readonly int? _capacity;
+        private readonly TimeSpan? _expiry;
+        private readonly Action<TKey, TValue>? _onRemoved;
+        private readonly Func<DateTime> _now;
+        private readonly bool _slidingExpiration;
+        private readonly Dictionary<TKey, (TValue Value, DateTime Added, long Used)> _items;
+        private long _uses;
+
+        public LruCache(int? capacity = null, TimeSpan? expiry = null, IEqualityComparer<TKey>? comparer = null,
+            Action<TKey, TValue>? onRemoved = null, Func<DateTime>? now = null, bool slidingExpiration = false)
+        {
+            _capacity = capacity;
+            _expiry = expiry;
+            _onRemoved = onRemoved;
+            _now = now ?? (() => DateTime.UtcNow);
+            _slidingExpiration = slidingExpiration;
+            _items = new Dictionary<TKey, (TValue, DateTime, long)>(comparer);
+        }
+
+        public TValue this[TKey key]
+        {
+            set
+            {
+                lock (_items)
+                {
+                    _items[key] = (value, _now(), ++_uses);
+                    if (_capacity is { } capacity && _items.Count > capacity)
+                        Remove(_items.MinBy(i => i.Value.Used).Key);
+                }
+            }
+        }
+
+        public TValue? GetValueOrDefault(TKey key)
+        {
+            if (key is null)
+                return default;
+            lock (_items)
+            {
+                if (!_items.TryGetValue(key, out var item))
+                    return default;
+                if (_expiry is { } expiry && _now() - item.Added > expiry)
+                {
+                    Remove(key);
+                    return default;
+                }
+                _items[key] = (item.Value, _slidingExpiration ? _now() : item.Added, ++_uses);
+                return item.Value;
+            }
+        }
+
+        private void Remove(TKey key)
+        {
+            var value = _items[key].Value;
+            _items.Remove(key);
+            _onRemoved?.Invoke(key, value);
+        }
+    }
+}
+
+namespace Finkit.ManicTime.Shared.Helpers
+{
+    public static class UriParserHelper
+    {
+        /// <summary>An absolute URI, or a file path as a file URI; null for anything else.</summary>
+        public static Uri? TryParse(string? text) =>
+            Uri.TryCreate(text, UriKind.Absolute, out var uri) ? uri : null;
+    }
+}
+
+namespace Finkit.ManicTime.Shared.Logging
+{
+    /// <summary>The host's log: written to standard error.</summary>
+    public static class ApplicationLog
+    {
+        public static void WriteError(Exception exception) =>
+            Console.Error.WriteLine($"[error] {exception.GetType().Name}: {exception.Message}");
+
+        public static void WriteInfo(string message, params object[] args) =>
+            Console.Error.WriteLine("[info] " + message + (args.Length > 0 ? " " + string.Join(", ", args) : ""));
+    }
+}
