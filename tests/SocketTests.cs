@@ -8,14 +8,17 @@ namespace Tests;
 
 public class SocketTests(HostFixture fixture) : IClassFixture<HostFixture>
 {
-    private static void Send(string json)
+    // One connection that stays open, as a browser keeps it: messages still queued when a
+    // connection closes may be dropped.
+    private static readonly Lazy<ClientWebSocket> Socket = new(() =>
     {
-        using var socket = new ClientWebSocket();
+        var socket = new ClientWebSocket();
         socket.ConnectAsync(new Uri("ws://127.0.0.1:8080/"), CancellationToken.None).Wait();
-        socket.SendAsync(Encoding.UTF8.GetBytes(json), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
-        Thread.Sleep(200);
-        socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None).Wait();
-    }
+        return socket;
+    });
+
+    private static void Send(string json) =>
+        Socket.Value.SendAsync(Encoding.UTF8.GetBytes(json), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
 
     private DocumentInfo SendAndAsk(string json, string process, int id)
     {
