@@ -11,11 +11,19 @@ public sealed class HostFixture : IDisposable
     public string DataDir { get; } = Directory.CreateTempSubdirectory("host-data").FullName;
     public PluginHost Host { get; }
 
-    public HostFixture()
+    public HostFixture() : this(_ => { })
     {
+    }
+
+    private HostFixture(Action<string> prepareDataDir)
+    {
+        prepareDataDir(DataDir);
         Environment.SetEnvironmentVariable("HOST_DATA_DIR", DataDir);
         Host = PluginHost.LoadFrom(AppContext.BaseDirectory);
     }
+
+    /// <summary>A host whose data folder is prepared before the plug-ins load.</summary>
+    public static HostFixture Start(Action<string> prepareDataDir) => new(prepareDataDir);
 
     public DocumentInfo? Document(string process, int id, string title) =>
         Host.GetDocument(new ApplicationInfo { ProcessName = process, ProcessId = id, WindowTitle = title });

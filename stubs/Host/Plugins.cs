@@ -63,8 +63,8 @@ namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
                 {
                     if (typeof(IServiceConfigurator).IsAssignableFrom(type))
                     {
-                        var configurator = type.GetConstructor(new[] { typeof(PluginContext) }) is { } withContext
-                            ? withContext.Invoke(new object[] { context })
+                        var configurator = TakesContext(type)
+                            ? Activator.CreateInstance(type, context)
                             : Activator.CreateInstance(type);
                         ((IServiceConfigurator)configurator!).ConfigureServices(services);
                     }
@@ -74,7 +74,9 @@ namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
             }
             _provider = services.BuildServiceProvider();
             foreach (var (type, context) in plugins)
-                _plugins.Add(ActivatorUtilities.CreateInstance(_provider, type, context));
+                _plugins.Add(TakesContext(type)
+                    ? ActivatorUtilities.CreateInstance(_provider, type, context)
+                    : ActivatorUtilities.CreateInstance(_provider, type));
         }
 
         public IServiceProvider Services => _provider;
@@ -113,6 +115,9 @@ namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
             }
             return default;
         }
+
+        private static bool TakesContext(Type type) =>
+            type.GetConstructors().Any(c => c.GetParameters().Any(p => p.ParameterType == typeof(PluginContext)));
 
         /// <summary>The types of an assembly that load here; the WPF views don't.</summary>
         private static IEnumerable<Type> LoadableTypes(Assembly assembly)

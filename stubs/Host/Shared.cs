@@ -1,4 +1,6 @@
 // Host stand-in: shared helpers of the host that the plug-ins call.
+using System.IO;
+
 namespace Finkit.ManicTime.Shared
 {
     /// <summary>
@@ -86,5 +88,55 @@ namespace Finkit.ManicTime.Shared.Logging
 
         public static void WriteInfo(string message, params object[] args) =>
             Console.Error.WriteLine("[info] " + message + (args.Length > 0 ? " " + string.Join(", ", args) : ""));
+    }
+}
+
+namespace Finkit.ManicTime.Shared.Helpers
+{
+    public static class IOHelper
+    {
+        /// <summary>Runs a file action, trying again up to five times while the file is in use (an IOException).</summary>
+        public static void PerformIOActionWithRetry(Action action)
+        {
+            for (var attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    action();
+                    return;
+                }
+                catch (IOException) when (attempt < 5)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+        }
+    }
+}
+
+namespace Finkit.ManicTime.Shared.TimeProviders
+{
+    public interface ITimeProvider
+    {
+        DateTime Now();
+        DateTime DateTimeToday();
+    }
+
+    /// <summary>The host's clock: the machine's local time.</summary>
+    public static class Clock
+    {
+        public static ITimeProvider System { get; } = new LocalTimeProvider();
+
+        public static DateTime Now() => System.Now();
+
+        /// <summary>A time taken as UTC (unless it is marked local) in the clock's local time.</summary>
+        public static DateTime ToClockLocalTime(this DateTime time) =>
+            time.Kind == DateTimeKind.Local ? time : DateTime.SpecifyKind(time, DateTimeKind.Utc).ToLocalTime();
+
+        private sealed class LocalTimeProvider : ITimeProvider
+        {
+            public DateTime Now() => DateTime.Now;
+            public DateTime DateTimeToday() => DateTime.Today;
+        }
     }
 }

@@ -8,6 +8,7 @@ using JumpList;
 using JumpList.Automatic;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.Logging;
 using Finkit.ManicTime.Shared.TimeProviders;
 
 namespace Plugins.CustomTitle
@@ -97,6 +98,33 @@ namespace Plugins.CustomTitle
                 return null;
             }
             return cache.GetValueOrDefault(jumpFileName);
+        }
+
+        /// <summary>
+        ///     The path of the most recent jump list entry for the file name, trying first the jump
+        ///     list that last answered for the process; the jump list that answers is remembered for
+        ///     the process. IsRetrieved is false only when the lookup itself failed.
+        /// </summary>
+        public (string FilePath, bool IsRetrieved) GetRecentFilePathDocument(string fileName, int processId)
+        {
+            lock (lockObject)
+            {
+                try
+                {
+                    var jumpList = GetCachedDestination(processId);
+                    var file = jumpList != null ? _get(jumpList, fileName) : _get(fileName);
+                    if (!file.IsNull())
+                    {
+                        lastJumpList[processId] = file.AppId;
+                    }
+                    return (file.Path, true);
+                }
+                catch (Exception ex)
+                {
+                    ApplicationLog.WriteError(ex);
+                    return (null, false);
+                }
+            }
         }
 
         /// <summary>
@@ -255,6 +283,15 @@ namespace Plugins.CustomTitle
                 && remaining != string.Empty) return false;
 
             return true;
+        }
+    }
+
+    internal static class JumpListLookupExtensions
+    {
+        /// <summary>True when the lookup found no entry.</summary>
+        public static bool IsNull(this (string AppId, string Path, DateTimeOffset? LastModified) file)
+        {
+            return file.Path == null;
         }
     }
 }
