@@ -49,6 +49,8 @@ public class VisioRetriever : DocumentRetreiverBase
         return string.Equals(application.ProcessName, "Visio", StringComparison.OrdinalIgnoreCase);
     }
 
+    protected override DocumentInfo GetProcessDocument(ApplicationInfo application) => GetDocumentInfo();
+
     /// <summary>
     /// Returns null when the active document has no full path, such as a drawing never saved, so
     /// unsaved work is not reported.

@@ -105,3 +105,19 @@ namespace ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking
         public ApplicationStatusPriority ApplicationStatusPriority { get; set; }
     }
 }
+
+namespace ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTracking.Handlers.DocumentTracking
+{
+    using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+
+    /// <summary>A retriever for one program: only a window of a process that it takes reaches its document method.</summary>
+    public abstract class DocumentRetreiverBase : IDocumentRetreiver
+    {
+        public DocumentInfo? GetDocument(ApplicationInfo application) =>
+            CheckForProcess(application) ? GetProcessDocument(application) : null;
+
+        protected abstract bool CheckForProcess(ApplicationInfo application);
+
+        protected abstract DocumentInfo? GetProcessDocument(ApplicationInfo application);
+    }
+}
