@@ -67,7 +67,9 @@ public class CustomTitleTests
         Assert.Equal("a.txt", host.Document("notepad", 10, "a.txt - Notepad")?.DocumentName);
 
         File.WriteAllText(LocalRules(host), "notepad\t(.*)\\.txt - Notepad");
-        Assert.Equal("a", HostFixture.Eventually(() => host.Document("notepad", 11, "a.txt - Notepad") is { DocumentName: "a" } d ? d.DocumentName : null));
+        // Another window each time: a window's document is cached for that window.
+        var window = 11;
+        Assert.Equal("a", HostFixture.Eventually(() => host.Document("notepad", window++, "a.txt - Notepad") is { DocumentName: "a" } d ? d.DocumentName : null));
     }
 
     [Fact]
