@@ -1,16 +1,15 @@
-using Finkit.ManicTime.Client.Main.ExceptionHandlers;
-using Finkit.ManicTime.Common.Enums;
+using System;
+using Finkit.ManicTime.Client.ActivityTimelines;
+using Finkit.ManicTime.Client.Shared.Utils;
+using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
-using Finkit.ManicTime.Plugins.Presenters;
 using Finkit.ManicTime.Plugins.Timelines;
-using Finkit.ManicTime.Shared.Configuration;
-using Finkit.ManicTime.Shared.ExceptionHandlers;
 using Finkit.ManicTime.Shared.Plugins;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using Microsoft.Extensions.DependencyInjection;
 using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 using ManicTime;
-using ManicTime.Api;
 using Timeline = Finkit.ManicTime.Plugins.Timelines.Timeline;
 
 namespace ClientPlugins.Timelines.OutlookCalendar;
@@ -26,6 +25,40 @@ public class OutlookCalendarPlugin
     /// </summary>
     public const string SourceTypeName = "ManicTime/OutlookCalendar";
     public const string TimelineTypeName = "ManicTime/OutlookCalendar";
+
+    /// <summary>
+    /// Registers the timeline type, its factory, source type, fetcher, wizard, day view loader and
+    /// entity factory.
+    /// </summary>
+    public OutlookCalendarPlugin(
+        ITranslator translator,
+        ITimelineTypeRegistry timelineTypeRegistry,
+        ISourceTypeRegistry sourceTypeRegistry,
+        PluginContext pluginContext,
+        OutlookCalendarDayViewLoader loader,
+        Func<AddOutlookCalendarSourceTimelineViewModel> createAddOutlookCalendarSourceTimelineViewModel,
+        OutlookCalendarActivityFetcher outlookCalendarActivityFetcher)
+    {
+        var timelineType = new TimelineType(
+                pluginContext.Spec,
+                TimelineTypeName,
+                () => translator.GetTranslation(PluginDisplayNameKey))
+            .WithAllowMultipleInstances();
+
+        timelineTypeRegistry.RegisterTimeline(timelineType);
+        timelineTypeRegistry.RegisterTimelineFactory(
+            TimelineTypeName,
+            () => new OutlookCalendarTimeline(timelineType, "", "", timeline => timeline.TimelineType.GetDefaultDisplayName()));
+
+        sourceTypeRegistry.RegisterSourceType(
+            new SourceType(SourceTypeName, () => translator.GetTranslation(PluginDisplayNameKey), forceDayViewUpdate: true)
+                .WithHelpTopic(WebTopics.HelpAddOutlookTimeline));
+        sourceTypeRegistry.RegisterActivityFetcher(SourceTypeName, outlookCalendarActivityFetcher);
+        sourceTypeRegistry.RegisterAddTimelineViewModelFactory(SourceTypeName, createAddOutlookCalendarSourceTimelineViewModel);
+        sourceTypeRegistry.RegisterDayViewLoader(SourceTypeName, loader);
+
+        timelineTypeRegistry.RegisterTimelineEntityFactory(TimelineTypeName, () => new SingleGroupActivity());
+    }
 }
 
 public class OutlookCalendarPluginServiceConfigurator : IServiceConfigurator
@@ -38,5 +71,9 @@ public class OutlookCalendarPluginServiceConfigurator : IServiceConfigurator
     {
         services.AddSingleton<OutlookCalendarDayViewLoader>();
         services.AddSingleton<OutlookCalendarActivityFetcher>();
+        // Transient so each add-timeline wizard gets a fresh view model; the plug-in takes its factory.
+        services.AddTransient<AddOutlookCalendarSourceTimelineViewModel>();
+        services.AddSingleton<Func<AddOutlookCalendarSourceTimelineViewModel>>(provider =>
+            () => provider.GetRequiredService<AddOutlookCalendarSourceTimelineViewModel>());
     }
 }

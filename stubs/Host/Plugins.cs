@@ -3,7 +3,16 @@
 // through the one service provider.
 using System.IO;
 using System.Reflection;
+using Finkit.ManicTime.Client.ActivityTimelines;
+using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Client.Shared.Utils;
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.ManicTimeGrammar;
 using Finkit.ManicTime.Shared.Logging;
 using Finkit.ManicTime.Shared.Plugins;
 using ManicTime;
@@ -53,6 +62,13 @@ namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
             var settings = new GlobalAppSettings();
             var services = new ServiceCollection();
             services.AddSingleton(settings);
+            var timelines = new TimelineRegistry();
+            services.AddSingleton(timelines);
+            services.AddSingleton<ITimelineTypeRegistry>(timelines);
+            services.AddSingleton<ISourceTypeRegistry>(timelines);
+            services.AddSingleton<ITimelineFactory>(timelines);
+            services.AddSingleton<ITimelineEntityFactory>(timelines);
+            services.AddSingleton<ITranslator, Translator>();
             var plugins = new List<(Type Type, PluginContext Context)>();
             foreach (var assembly in assemblies)
             {
@@ -82,6 +98,64 @@ namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
         public IServiceProvider Services => _provider;
 
         public GlobalAppSettings Settings => _provider.GetRequiredService<GlobalAppSettings>();
+
+        public TimelineRegistry Timelines => _provider.GetRequiredService<TimelineRegistry>();
+
+        /// <summary>
+        /// A new timeline of the source type, made by the factory of the timeline type of that name,
+        /// with its properties set by name: values are converted to the property's type (arrays
+        /// comma-separated, other objects as JSON); a name that is no property goes into the
+        /// Properties bag as text.
+        /// </summary>
+        public Timeline CreateTimeline(string sourceTypeName, IEnumerable<KeyValuePair<string, string>> properties)
+        {
+            var timeline = Timelines.Create(sourceTypeName, sourceTypeName);
+            timeline.SourceTypeName = sourceTypeName;
+            foreach (var (name, text) in properties)
+            {
+                if (timeline.GetType().GetProperty(name) is { CanWrite: true } property)
+                    property.SetValue(timeline, ConvertText(text, property.PropertyType));
+                else
+                    timeline.Properties[name] = text;
+            }
+            return timeline;
+        }
+
+        private static object ConvertText(string text, Type type)
+        {
+            if (type == typeof(string))
+                return text;
+            if (type.IsArray)
+            {
+                var items = text.Split(',', StringSplitOptions.RemoveEmptyEntries);
+                var array = Array.CreateInstance(type.GetElementType()!, items.Length);
+                for (var i = 0; i < items.Length; i++)
+                    array.SetValue(ConvertText(items[i], type.GetElementType()!), i);
+                return array;
+            }
+            return text.StartsWith('[') || text.StartsWith('{')
+                ? System.Text.Json.JsonSerializer.Deserialize(text, type)!
+                : Convert.ChangeType(text, type, System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>The day view load of one timeline by its source type's loader: its result, or the error that the loader reported.</summary>
+        public (DayViewLoadResult? Result, Exception? Error) LoadDayView(Timeline timeline, DateTime from, DateTime to)
+        {
+            (DayViewLoadResult?, Exception?) outcome = (null, new TimeoutException("The day view loader did not answer."));
+            using var done = new ManualResetEventSlim();
+            Timelines.DayViewLoaders[timeline.SourceTypeName].BeginLoad(new Dictionary<Timeline, object> { [timeline] = null! }, from, to,
+                (results, error) =>
+                {
+                    outcome = (results?.GetValueOrDefault(timeline), error);
+                    done.Set();
+                });
+            done.Wait(TimeSpan.FromMinutes(1));
+            return outcome;
+        }
+
+        /// <summary>The activities of one timeline over day numbers (DateOnly.DayNumber) from its source type's fetcher.</summary>
+        public IEnumerable<Activity> FetchActivities(Timeline timeline, int startDay, int endDay) =>
+            Timelines.ActivityFetchers[timeline.SourceTypeName].Enumerate(timeline, startDay, endDay, "", DefaultNodeBehavior.Include);
 
         /// <summary>The registered document retrievers in the order the tracker asks them.</summary>
         public IEnumerable<IDocumentRetreiver> DocumentRetrievers =>

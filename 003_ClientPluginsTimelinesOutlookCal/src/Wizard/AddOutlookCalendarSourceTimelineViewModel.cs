@@ -211,8 +211,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
 
                 if (State.EditedTimeline == null)
                 {
-                    timeline = (OutlookCalendarTimeline) _timelineFactory.Create(OutlookCalendarTimert.PluginName, OutlookCalendarTimert.PluginName);
-                    timeline.SourceTypeName = OutlookCalendarTimert.PluginName;
+                    timeline = (OutlookCalendarTimeline) _timelineFactory.Create(OutlookCalendarPlugin.TimelineTypeName, OutlookCalendarPlugin.TimelineTypeName);
+                    timeline.SourceTypeName = OutlookCalendarPlugin.SourceTypeName;
                 }
                 else
                 {
