@@ -4,8 +4,11 @@ using Finkit.ManicTime.Client.Plugins;
 using Finkit.ManicTime.Common.Servers.Repositories;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
+using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
 
 
@@ -38,23 +41,38 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         }
 
         /// <summary>
-        /// This is an iterator, so nothing runs, sign-in included, until enumeration starts; query
-        /// and defaultNodeBehavior are not read.
+        /// This is an iterator, so nothing runs until enumeration starts; query and
+        /// defaultNodeBehavior are not read.
         /// </summary>
         public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query, DefaultNodeBehavior defaultNodeBehavior)
         {
-            // Blocks until sign-in completes so the request runs as the current user; exceptions
-            // reach whoever enumerates.
-            m_credentials.ImpersonateActiveDefaultPrincipal().Wait();
-            var activities = m_office365CalenderService.GetActivities(
-                (startDate),
-                (endDate)).Result;
+            var exchangeTimeline = (ExchangeCalendarTimeline)timeline;
+            // The timeline's stored token becomes the shared credentials, as the wizard does when a
+            // timeline has one.
+            if (exchangeTimeline.AccessToken != null)
+                m_credentials.SetGlobalCredentialsFromTimelineOptions(exchangeTimeline);
 
-            // OrderBy is stable, so events sharing an end time keep the order the service
-            // returned.
-            foreach (var activity in activities.OrderBy(a => a.EndTime))
+            // Read once per enumeration, so every day in the range uses the same day start shift.
+            var dayStartShift = m_globalAppSettings.GetSnapshot().GetDayStartShift();
+            // One day at a time from endDate down to startDate, so the newest day comes first.
+            for (var day = endDate; day >= startDate; day--)
             {
-                yield return activity;
+                var activities = ExchangeCalendarImporter.GetEvents(
+                    exchangeTimeline,
+                    () => m_timelineEntityFactory.Create<Group>(timeline),
+                    () => m_timelineEntityFactory.Create<Activity>(timeline),
+                    day.AsStartDateTime(dayStartShift),
+                    day.AsEndDateTime(dayStartShift),
+                    m_office365CalenderService,
+                    CryptoHelper.DecryptPassword,
+                    dayStartShift);
+
+                // OrderBy is stable, so events sharing an end time keep the order the service
+                // returned.
+                foreach (var activity in activities.OrderBy(a => a.EndTime))
+                {
+                    yield return activity;
+                }
             }
         }
     }

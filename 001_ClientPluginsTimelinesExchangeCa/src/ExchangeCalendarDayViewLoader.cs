@@ -5,6 +5,8 @@ using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Common.Servers.Repositories;
 using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Folders;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
@@ -50,35 +52,47 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 {
                     try
                     {
-                        // Sign-in must finish before the calendar request so it runs as the
-                        // current user; Wait blocks only this worker thread, and a failure is
-                        // caught below.
-                        m_credentials.ImpersonateActiveDefaultPrincipal().Wait();
-
                         m_iIpe.Trace(
                             "ExchangeCalendarExt: DayViewLoader.Converting data end times {0} {1}",
                             fromLocalTime,
                             toLocalTime
                         );
 
-                        var activities = m_office365CalenderService.GetActivities(
-                            0,
-                            1
-                        ).Result;
+                        var dayStartShift = m_globalAppSettings.GetSnapshot().GetDayStartShift();
 
-                        m_iIpe.Trace(
-                            "ExchangeCalendarExt: Got {0} activities for {1} to {2}",
-                            activities.Length,
-                            fromLocalTime.AddDays(-1),
-                            toLocalTime.AddDays(2)
-                        );
-
-                        // Every requested timeline receives the same activity array and no
-                        // folders; the timestamp values in the dictionary are not read.
+                        // Each timeline is read with its own stored credentials; the timestamp
+                        // values in the dictionary are not read.
                         var loadResults = timelinesWithTimestamps.Keys
                             .ToDictionary(
                                 t => t,
-                                t => new DayViewLoadResult(activities, new Folder[0], null)
+                                t =>
+                                {
+                                    var timeline = (ExchangeCalendarTimeline)t;
+                                    // The timeline's stored token becomes the shared credentials, as
+                                    // the wizard does when a timeline has one.
+                                    if (timeline.AccessToken != null)
+                                        m_credentials.SetGlobalCredentialsFromTimelineOptions(timeline);
+
+                                    var activities = ExchangeCalendarImporter.GetEvents(
+                                        timeline,
+                                        () => m_timelineEntityFactory.Create<Group>(timeline),
+                                        () => m_timelineEntityFactory.Create<Activity>(timeline),
+                                        fromLocalTime,
+                                        toLocalTime,
+                                        m_office365CalenderService,
+                                        CryptoHelper.DecryptPassword,
+                                        dayStartShift
+                                    );
+
+                                    m_iIpe.Trace(
+                                        "ExchangeCalendarExt: Got {0} activities for {1} to {2}",
+                                        activities.Length,
+                                        fromLocalTime,
+                                        toLocalTime
+                                    );
+
+                                    return new DayViewLoadResult(activities, new Folder[0], null);
+                                }
                             );
 
                         onLoadComplete(loadResults, null);

@@ -17,6 +17,9 @@ public class ExchangeCalendarPluginServiceConfigurator : IServiceConfigurator
         services.AddSingleton<ExchangeCalendarDayViewLoader>();
         // Transient so each add-timeline wizard gets a fresh view model with its own state.
         services.AddTransient<AddExchangeCalendarSourceTimelineViewModel>();
+        // The plug-in takes the wizard's factory, which the service provider can't make by itself.
+        services.AddSingleton<Func<AddExchangeCalendarSourceTimelineViewModel>>(provider =>
+            () => provider.GetRequiredService<AddExchangeCalendarSourceTimelineViewModel>());
         services.AddSingleton<DataAccessApi>();
         services.AddSingleton<Office365CalendarService>();
         services.AddSingleton<ExchangeCalendarActivityFetcher>();

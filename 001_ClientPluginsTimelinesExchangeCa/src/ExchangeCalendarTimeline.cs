@@ -12,16 +12,14 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     {
         public int Color
         {
-            // Getter and setter read and write keys from different Strings lookups, so a value set
-            // here is only read back if both resolve to the same key.
             get => GetPropertyValueOrDefault<int>(Strings.GetString(17124));
-            set => base.Properties[Strings.GetString(16666)] = value;
+            set => base.Properties[Strings.GetString(17124)] = value;
         }
 
         public string AccessToken
         {
             get => GetPropertyValueOrDefault<string>(Strings.GetString(16673));
-            set => base.Properties[Strings.GetString(16716)] = value;
+            set => base.Properties[Strings.GetString(16673)] = value;
         }
 
         /// <summary>
@@ -30,31 +28,31 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         public int[] SerializedTokenCache
         {
             get => GetPropertyValueOrDefault<int[]>(Strings.GetString(18079));
-            set => base.Properties[Strings.GetString(18118)] = value;
+            set => base.Properties[Strings.GetString(18079)] = value;
         }
 
         public string ValidUntilUtc
         {
             get => GetPropertyValueOrDefault<string>(Strings.GetString(18148));
-            set => base.Properties[Strings.GetString(17948)] = value;
+            set => base.Properties[Strings.GetString(18148)] = value;
         }
 
         public string SerializedTokenCacheFormat
         {
             get => GetPropertyValueOrDefault<string>(Strings.GetString(17971));
-            set => base.Properties[Strings.GetString(17998)] = value;
+            set => base.Properties[Strings.GetString(17971)] = value;
         }
 
         public string ExchangeCalendarId
         {
             get => GetPropertyValueOrDefault<string>(Strings.GetString(18027));
-            set => base.Properties[Strings.GetString(18337)] = value;
+            set => base.Properties[Strings.GetString(18027)] = value;
         }
 
         public string[] SelectedCalendars
         {
             get => GetPropertyValueOrDefault<string[]>(Strings.GetString(18363));
-            set => base.Properties[Strings.GetString(18382)] = value;
+            set => base.Properties[Strings.GetString(18363)] = value;
         }
 
         /// <summary>

@@ -39,7 +39,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             globalCredentials.SetGlobalCredentials(result, cacheBytes, Strings.GetString(16506));
         }
 
-        public async Task RefreshTokenSilentlyAsync(bool shouldAuthenticate, CancellationToken cancellationToken)
+        public async Task RefreshTokenSilentlyAsync(bool shouldAuthenticate = false, CancellationToken cancellationToken = default)
         {
             try
             {

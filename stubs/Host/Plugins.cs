@@ -7,7 +7,9 @@ using Finkit.ManicTime.Client.ActivityTimelines;
 using Finkit.ManicTime.Client.Plugins;
 using Finkit.ManicTime.Client.Shared.Utils;
 using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Client.Timelines.Messaging;
 using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Common.Servers.Repositories;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
@@ -69,6 +71,8 @@ namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
             services.AddSingleton<ITimelineFactory>(timelines);
             services.AddSingleton<ITimelineEntityFactory>(timelines);
             services.AddSingleton<ITranslator, Translator>();
+            services.AddSingleton<IPE, LogTracer>();
+            services.AddSingleton<TimelinesMessageClient>();
             var plugins = new List<(Type Type, PluginContext Context)>();
             foreach (var assembly in assemblies)
             {

@@ -35,7 +35,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi {
             FindItemResponse findItemRespose = client.FindItem(new FindItemRequest(null, null, null, null, DateTimePrecisionType.Seconds, null, tr));
             bool flag = findItemRespose.FindItemResponse1.ResponseMessages.Items[0].ResponseClass == ResponseClassType.Success;
             if (!flag) {
-                throw new Exception(string.Format("Failed to get events for the calendar from {0} to {1}.\nReason: {2}", (object) findItemRespose.FindItemResponse1.ResponseMessages.Items[0].ResponseCode, (object) findItemRespose.FindItemResponse1.ResponseMessages.Items[0].MessageText));
+                throw new Exception(string.Format("Failed to get events for the calendar from {0} to {1}.\nReason: {2} {3}", (object) calendarView.StartDate, (object) calendarView.EndDate, (object) findItemRespose.FindItemResponse1.ResponseMessages.Items[0].ResponseCode, (object) findItemRespose.FindItemResponse1.ResponseMessages.Items[0].MessageText));
             }
 
             var rawItemsType = (ArrayOfRealItemsType) ((FindItemResponseMessageType) findItemRespose.FindItemResponse1.ResponseMessages.Items[0]).RootFolder.Item;

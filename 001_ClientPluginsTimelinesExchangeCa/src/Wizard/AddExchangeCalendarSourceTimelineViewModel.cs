@@ -300,11 +300,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             try
             {
                 var timeline = State.EditedTimeline == null
-                                   ? (ExchangeCalendarTimeline)_timelineFactory.Create(ExchangeCalendarPlugin.TimelineTypeName, ExchangeCalendarPlugin.TimelineTypeName)
+                                   ? (ExchangeCalendarTimeline)_timelineFactory.Create(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, ExchangeCalendarLoaderPluginConstants.TimelineTypeName)
                                    : (ExchangeCalendarTimeline)State.EditedTimeline;
 
                 if (State.EditedTimeline == null)
-                    timeline.SourceTypeName = ExchangeCalendarPlugin.TimelineTypeName;
+                    timeline.SourceTypeName = ExchangeCalendarLoaderPluginConstants.TimelineTypeName;
 
                 timeline.DisplayName = string.IsNullOrEmpty(Title) ? Translation.Current["TimelineName.DefaultOffice"] : Title;
                 // Empty text falls back to 60 seconds. Text that is not a number throws here and
