@@ -14,6 +14,13 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             set { this.Properties[Keys.GroupColor] = value; }
         }
 
+        /// <summary> Gets or sets the key under which the timeline's sign-in token is stored. </summary>
+        public string TimelineKey
+        {
+            get { return this.GetPropertyValueOrDefault<string>(Keys.TimelineKey); }
+            set { this.Properties[Keys.TimelineKey] = value; }
+        }
+
         public string[] CalendarsToShow
         {
             get
@@ -24,6 +31,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             set { this.Properties[Keys.CalendarsToShow] = value; }
         }
     
+        /// <summary> Property keys under which the timeline stores its settings. </summary>
+        public static class Keys
+        {
+            public const string GroupColor = "GoogleCalendar.GroupColor";
+            public const string CalendarsToShow = "GoogleCalendar.CalendarsToShow";
+            public const string TimelineKey = "GoogleCalendar.TimelineKey";
+        }
+
         /// <summary> Initializes a new instance of the <see cref="GoogleCalendarTimeline" /> class. </summary>
         /// <param name="timelineType">Type of the timeline.</param>
         /// <param name="typeName">Name of the type.</param>
