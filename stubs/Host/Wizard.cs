@@ -62,8 +62,6 @@ namespace Finkit.ManicTime.Client.Views
 
         public abstract WizardModel<TState>? GetNextPage();
 
-        public void Cancel() => OnCancel();
-
         protected virtual void OnCancel()
         {
         }
