@@ -22,11 +22,11 @@ public class ExchangeCalendarTests(CalendarFixture calendars) : IClassFixture<Ca
     }
 
     [Fact]
-    public void ActivityListGoesDayByDayNewestFirst()
+    public void ActivityListGoesDayByDayEarliestFirst()
     {
         Assert.Equal(
-            ["Projects|Night deploy|14 00:00-14 01:00|True", "Projects|Review|14 10:00-14 11:00|True", "Projects|Offsite|14 00:00-15 00:00|False",
-             "Projects|Planning|13 14:00-13 15:00|True", "Projects|Night deploy|13 23:00-14 00:00|True"],
+            ["Projects|Planning|13 14:00-13 15:00|True", "Projects|Night deploy|13 23:00-14 00:00|True",
+             "Projects|Night deploy|14 00:00-14 01:00|True", "Projects|Review|14 10:00-14 11:00|True", "Projects|Offsite|14 00:00-15 00:00|False"],
             calendars.List(SourceType, new DateOnly(2026, 12, 13), new DateOnly(2026, 12, 14), [.. Token, "SelectedCalendars=c2"]));
     }
 

@@ -41,8 +41,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         }
 
         /// <summary>
-        /// This is an iterator, so nothing runs until enumeration starts; query and
-        /// defaultNodeBehavior are not read.
+        /// This is an iterator, so nothing runs, sign-in included, until enumeration starts; query
+        /// and defaultNodeBehavior are not read.
         /// </summary>
         public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query, DefaultNodeBehavior defaultNodeBehavior)
         {
@@ -54,8 +54,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
             // Read once per enumeration, so every day in the range uses the same day start shift.
             var dayStartShift = m_globalAppSettings.GetSnapshot().GetDayStartShift();
-            // One day at a time from endDate down to startDate, so the newest day comes first.
-            for (var day = endDate; day >= startDate; day--)
+            // One day at a time from startDate up to endDate, so the list runs in end-time order and
+            // an all-day event shows on its own day.
+            for (var day = startDate; day <= endDate; day++)
             {
                 var activities = ExchangeCalendarImporter.GetEvents(
                     exchangeTimeline,

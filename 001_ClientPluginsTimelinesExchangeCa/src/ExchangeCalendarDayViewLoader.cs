@@ -87,8 +87,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                                     m_iIpe.Trace(
                                         "ExchangeCalendarExt: Got {0} activities for {1} to {2}",
                                         activities.Length,
-                                        fromLocalTime,
-                                        toLocalTime
+                                        fromLocalTime.AddDays(-1),
+                                        toLocalTime.AddDays(2)
                                     );
 
                                     return new DayViewLoadResult(activities, new Folder[0], null);
