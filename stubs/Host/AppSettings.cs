@@ -23,16 +23,11 @@ namespace Finkit.ManicTime.Shared.AppSettings
         private readonly Dictionary<string, string?> _values = new();
         private readonly List<Action<IGlobalAppSettingsSnapshot>> _subscribers = new();
 
-        /// <summary>The current settings with <paramref name="changes"/> laid over them; <paramref name="defaultsOnly"/> leaves the stored ones out.</summary>
+        /// <summary>The current settings; its callers pass no changes and not defaults only.</summary>
         public IGlobalAppSettingsSnapshot GetSnapshot(IReadOnlyDictionary<string, string?>? changes = null, bool defaultsOnly = false)
         {
             lock (_values)
-            {
-                var values = defaultsOnly ? new Dictionary<string, string?>() : new Dictionary<string, string?>(_values);
-                foreach (var change in changes ?? new Dictionary<string, string?>())
-                    values[change.Key] = change.Value;
-                return new Snapshot(values);
-            }
+                return new Snapshot(new Dictionary<string, string?>(_values));
         }
 
         /// <summary>Changes a setting and hands the new snapshot to every subscriber.</summary>

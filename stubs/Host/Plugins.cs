@@ -99,8 +99,6 @@ namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
                     : ActivatorUtilities.CreateInstance(_provider, type));
         }
 
-        public IServiceProvider Services => _provider;
-
         public GlobalAppSettings Settings => _provider.GetRequiredService<GlobalAppSettings>();
 
         public TimelineRegistry Timelines => _provider.GetRequiredService<TimelineRegistry>();

@@ -25,16 +25,10 @@ namespace Finkit.ManicTime.Client.Timelines.Messaging
     {
         private long _lastTimestamp;
 
-        public Dictionary<Timeline, long> SavedTimelines { get; } = new();
-
-        /// <summary>Stores the timeline and returns it with a new timestamp.</summary>
+        /// <summary>Returns the timeline with a new timestamp.</summary>
         public Task<Timeline> SaveTimeline(Timeline timeline, CancellationToken cancellationToken)
         {
-            lock (SavedTimelines)
-            {
-                timeline.Timestamp = ++_lastTimestamp;
-                SavedTimelines[timeline] = timeline.Timestamp;
-            }
+            timeline.Timestamp = Interlocked.Increment(ref _lastTimestamp);
             return Task.FromResult(timeline);
         }
     }

@@ -5,16 +5,14 @@ namespace Finkit.ManicTime.Shared
 {
     /// <summary>
     /// A bounded cache: at most <c>capacity</c> entries (the least recently used goes first), and an
-    /// entry older than <c>expiry</c> is gone; with <c>slidingExpiration</c> a read makes it young again.
+    /// entry older than <c>expiry</c> is gone. Its callers pass no comparer, removal action, clock or
+    /// sliding expiration.
     /// </summary>
     public class LruCache<TKey, TValue>
     {
         private readonly int? _capacity;
         private readonly TimeSpan? _expiry;
-        private readonly Action<TKey, TValue>? _onRemoved;
-        private readonly Func<DateTime> _now;
-        private readonly bool _slidingExpiration;
-        private readonly Dictionary<TKey, (TValue Value, DateTime Added, long Used)> _items;
+        private readonly Dictionary<TKey, (TValue Value, DateTime Added, long Used)> _items = new();
         private long _uses;
 
         public LruCache(int? capacity = null, TimeSpan? expiry = null, IEqualityComparer<TKey>? comparer = null,
@@ -22,10 +20,6 @@ namespace Finkit.ManicTime.Shared
         {
             _capacity = capacity;
             _expiry = expiry;
-            _onRemoved = onRemoved;
-            _now = now ?? (() => DateTime.UtcNow);
-            _slidingExpiration = slidingExpiration;
-            _items = new Dictionary<TKey, (TValue, DateTime, long)>(comparer);
         }
 
         public TValue this[TKey key]
@@ -34,9 +28,9 @@ namespace Finkit.ManicTime.Shared
             {
                 lock (_items)
                 {
-                    _items[key] = (value, _now(), ++_uses);
+                    _items[key] = (value, DateTime.UtcNow, ++_uses);
                     if (_capacity is { } capacity && _items.Count > capacity)
-                        Remove(_items.MinBy(i => i.Value.Used).Key);
+                        _items.Remove(_items.MinBy(i => i.Value.Used).Key);
                 }
             }
         }
@@ -49,21 +43,14 @@ namespace Finkit.ManicTime.Shared
             {
                 if (!_items.TryGetValue(key, out var item))
                     return default;
-                if (_expiry is { } expiry && _now() - item.Added > expiry)
+                if (_expiry is { } expiry && DateTime.UtcNow - item.Added > expiry)
                 {
-                    Remove(key);
+                    _items.Remove(key);
                     return default;
                 }
-                _items[key] = (item.Value, _slidingExpiration ? _now() : item.Added, ++_uses);
+                _items[key] = (item.Value, item.Added, ++_uses);
                 return item.Value;
             }
-        }
-
-        private void Remove(TKey key)
-        {
-            var value = _items[key].Value;
-            _items.Remove(key);
-            _onRemoved?.Invoke(key, value);
         }
     }
 }

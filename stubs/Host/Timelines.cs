@@ -19,23 +19,16 @@ namespace Finkit.ManicTime.Plugins.Timelines
     {
         public PluginSpec Spec { get; } = spec;
         public string TypeName { get; } = typeName;
-        public bool AllowMultipleInstances { get; private set; }
 
         public string GetDefaultDisplayName() => getDefaultDisplayName();
 
-        public TimelineType WithAllowMultipleInstances()
-        {
-            AllowMultipleInstances = true;
-            return this;
-        }
+        public TimelineType WithAllowMultipleInstances() => this;
     }
 
     /// <summary>A timeline: its settings live in the Properties bag.</summary>
     public class Timeline(TimelineType timelineType, string typeName, string genericTypeName, Func<Timeline, string> getDefaultDisplayName)
     {
         public TimelineType TimelineType { get; } = timelineType;
-        public string TypeName { get; } = typeName;
-        public string GenericTypeName { get; } = genericTypeName;
         public ConcurrentDictionary<string, object> Properties { get; } = new();
         public string DisplayName { get; set; } = "";
         public string SourceTypeName { get; set; } = "";
@@ -55,30 +48,14 @@ namespace Finkit.ManicTime.Plugins
     public class SourceType(string name, Func<string> getDisplayName, bool forceDayViewUpdate = false)
     {
         public string Name { get; } = name;
-        public bool ForceDayViewUpdate { get; } = forceDayViewUpdate;
-        public string? HelpTopic { get; private set; }
-        public string? Icon32Path { get; private set; }
-        public Func<string>? GetDescription { get; private set; }
 
         public string GetDisplayName() => getDisplayName();
 
-        public SourceType WithHelpTopic(string helpTopic)
-        {
-            HelpTopic = helpTopic;
-            return this;
-        }
+        public SourceType WithHelpTopic(string helpTopic) => this;
 
-        public SourceType WithIcon32Path(string path)
-        {
-            Icon32Path = path;
-            return this;
-        }
+        public SourceType WithIcon32Path(string path) => this;
 
-        public SourceType WithGetDescription(Func<string> getDescription)
-        {
-            GetDescription = getDescription;
-            return this;
-        }
+        public SourceType WithGetDescription(Func<string> getDescription) => this;
     }
 
     public interface ISourceTypeRegistry
@@ -141,8 +118,6 @@ namespace Finkit.ManicTime.Client.Views.DayView
     public class DayViewLoadResult(Activity[] activities, Folder[] folders, object? timestamp = null)
     {
         public Activity[] Activities { get; } = activities;
-        public Folder[] Folders { get; } = folders;
-        public object? Timestamp { get; } = timestamp;
     }
 
     /// <summary>Loads the day view's activities of timelines; each timeline's result or failure comes through onLoadComplete.</summary>

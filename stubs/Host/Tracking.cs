@@ -67,11 +67,9 @@ namespace ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking
         {
             _application = application;
             Document = document;
-            CacheOption = cacheOption;
         }
 
         public DocumentInfo Document { get; }
-        public DocumentCacheOption CacheOption { get; }
 
         /// <summary>False once the entry is older than a minute.</summary>
         public bool IsUpToDate() => DateTime.UtcNow - _created < MaxAge;

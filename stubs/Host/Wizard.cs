@@ -11,11 +11,14 @@ namespace Finkit.ManicTime.Client.Views
     public class TimelineEditorWizardState
     {
         public Timeline? EditedTimeline { get; set; }
-        public List<Timeline> AddedTimelines { get; } = new();
-        public List<Timeline> UpdatedTimelines { get; } = new();
 
-        public void AddTimeline(Timeline timeline) => AddedTimelines.Add(timeline);
-        public void UpdateTimeline(Timeline timeline) => UpdatedTimelines.Add(timeline);
+        public void AddTimeline(Timeline timeline)
+        {
+        }
+
+        public void UpdateTimeline(Timeline timeline)
+        {
+        }
     }
 
     /// <summary>A page of a wizard over the state <typeparamref name="TState"/>.</summary>
