@@ -10,8 +10,6 @@ namespace Exchange365WS;
 
 public class ExchangeServicePortTypeClient(Binding binding, EndpointAddress remoteAddress)
 {
-    public Binding Binding { get; } = binding;
-    public EndpointAddress RemoteAddress { get; } = remoteAddress;
     public ClientCredentials ClientCredentials { get; } = new();
 
     /// <summary>
@@ -84,11 +82,10 @@ public class ExchangeServicePortTypeClient(Binding binding, EndpointAddress remo
 public class FindItemRequest(object exchangeImpersonation, object mailboxCulture, object requestServerVersion, object timeZoneContext,
     DateTimePrecisionType dateTimePrecision, object managementRole, FindItemType findItem)
 {
-    public DateTimePrecisionType DateTimePrecision { get; } = dateTimePrecision;
     public FindItemType FindItem { get; } = findItem;
 }
 
-public enum DateTimePrecisionType { Seconds, Milliseconds }
+public enum DateTimePrecisionType { Seconds }
 
 public class FindItemType
 {
@@ -122,9 +119,9 @@ public class ItemResponseShapeType
     public DefaultShapeNamesType BaseShape { get; set; }
 }
 
-public enum DefaultShapeNamesType { IdOnly, Default, AllProperties }
+public enum DefaultShapeNamesType { AllProperties }
 
-public enum ItemQueryTraversalType { Shallow, SoftDeleted, Associated }
+public enum ItemQueryTraversalType { Shallow }
 
 public class FindItemResponse
 {
@@ -141,7 +138,7 @@ public class ArrayOfResponseMessagesType
     public ResponseMessageType[] Items { get; set; }
 }
 
-public enum ResponseClassType { Success, Warning, Error }
+public enum ResponseClassType { Success, Error }
 
 public class ResponseMessageType
 {
