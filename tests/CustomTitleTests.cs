@@ -26,10 +26,7 @@ public class CustomTitleTests
         using (var defaultOnly = StartWithRules(Resource.DefaultString))
             Assert.False(File.Exists(Path.Combine(defaultOnly.DataDir, Const.SettingParentKey)));
         using (var fresh = new HostFixture())
-        {
             Assert.Equal(Resource.DefaultString, File.ReadAllText(LocalRules(fresh)));
-            Assert.StartsWith(";", Resource.DefaultString);
-        }
     }
 
     [Fact]

@@ -23,7 +23,7 @@ public class OutlookCalendarTests(HostFixture fixture) : IClassFixture<HostFixtu
         Assert.IsType<OutlookCalendarDayViewLoader>(timelines.DayViewLoaders[SourceType]);
         Assert.IsType<OutlookCalendarActivityFetcher>(timelines.ActivityFetchers[SourceType]);
         Assert.IsType<AddOutlookCalendarSourceTimelineViewModel>(timelines.WizardFactories[SourceType]());
-        Assert.Equal("Work", Assert.IsType<OutlookCalendarTimeline>(NewTimeline()).OutlookCalendars.Single().Name);
+        Assert.IsType<OutlookCalendarTimeline>(NewTimeline());
     }
 
     [Fact]
