@@ -14,6 +14,10 @@ public class SocketTests(HostFixture fixture) : IClassFixture<HostFixture>
     {
         var socket = new ClientWebSocket();
         socket.ConnectAsync(new Uri("ws://127.0.0.1:8080/"), CancellationToken.None).Wait();
+        // websocket-sharp's WebSocket.open() hands a message that comes in while the server still runs the
+        // connection's open event to Delegate.BeginInvoke, which .NET does not support: the connection is
+        // closed and the message lost. So the first message waits until the server has opened it.
+        Thread.Sleep(500);
         return socket;
     });
 
