@@ -18,6 +18,8 @@ public class ExchangeCalendarTests(CalendarFixture calendars) : IClassFixture<Ca
             ["Projects|Review|14 10:00-14 11:00|True", "Projects|Night deploy|14 00:00-14 01:00|True", "Projects|Offsite|14 00:00-15 00:00|False"],
             calendars.Load(SourceType, Day, Day.AddDays(1), [.. Token, "SelectedCalendars=c2"]));
         Assert.Equal(["Calendar|Standup [Room 2] (Team, Daily)|14 09:00-14 09:30|True"], calendars.Load(SourceType, Day, Day.AddDays(1), Token));
+        // No stored expiry reads as expired: the refresh, which can't sign in here, is logged and the stored token is used.
+        Assert.Equal(["Calendar|Standup [Room 2] (Team, Daily)|14 09:00-14 09:30|True"], calendars.Load(SourceType, Day, Day.AddDays(1), Token[0], Token[2]));
         Assert.Equal(["Needs either legacy authentication or AccessToken"], calendars.Load(SourceType, Day, Day.AddDays(1)));
     }
 

@@ -290,6 +290,12 @@ public static class ExchangeCalendarImporter
                     continue;
                 }
             }
+            // Timed items of the widened fetch window that end at or before from, or start at or after
+            // to, are dropped.
+            else if (exchangeItem.End.ToClockLocalTime() <= from || exchangeItem.Start.ToClockLocalTime() >= to)
+            {
+                continue;
+            }
 
             var activity = newActivity();
 

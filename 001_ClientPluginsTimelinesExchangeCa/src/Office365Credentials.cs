@@ -44,7 +44,7 @@ public class Office365Credentials
             // any offset in the text as written.
             ValidUntilUtc = DateTimeOffset.Parse(timeline.ValidUntilUtc);
         }
-        catch (FormatException)
+        catch (Exception ex) when (ex is FormatException || ex is ArgumentNullException)
         {
             ValidUntilUtc = DateTimeOffset.MinValue;
         }

@@ -206,10 +206,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 // Marks the first refresh as one that uses the cached credentials restored above,
                 // not a new sign-in.
                 _refreshWasStartedWithCache = true;
-                TestConnection();
-                // Set after TestConnection has started; only the failure path of that test sets it
-                // back to true.
+                // Set before TestConnection starts, so that its failure path, even one that runs
+                // before its first await yields, sets it back to true.
                 TestConnectionCommand.CanExecute = false;
+                TestConnection();
+                // TestConnection has read the mark before its first await; later tests are
+                // user-started and sign in anew.
+                _refreshWasStartedWithCache = false;
             }
         }
 
@@ -373,10 +376,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         {
             // Only has an effect while a connection test is running; otherwise cancel does nothing
             // here.
-            if (_connectionTestTokenSource != null)
+            // Read once, as a finishing test clears the field on a pool thread.
+            var connectionTestTokenSource = _connectionTestTokenSource;
+            if (connectionTestTokenSource != null)
             {
-                _connectionTestTokenSource.Cancel();
-                _connectionTestTokenSource.Dispose();
+                connectionTestTokenSource.Cancel();
+                connectionTestTokenSource.Dispose();
                 OnCloseRequested(MessageButtons.Cancel);
             }
         }
