@@ -173,8 +173,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         #endregion
 
         /// <summary>
-        /// async void because the view calls this as an event-style hook; exceptions from
-        /// RefreshCalendars are not caught here.
+        /// async void because the view calls this as an event-style hook; a failure of
+        /// RefreshCalendars is shown through Error, as in OnAuthorize.
         /// </summary>
         public override async void OnViewLoaded(bool isReloaded)
         {
@@ -188,7 +188,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                     ? Translation.Current["Timeline.GoogleCalendar.NameProposal"]
                     : State.EditedTimeline.DisplayName;
 
-                await RefreshCalendars();
+                try
+                {
+                    await RefreshCalendars();
+                }
+                catch (Exception ex)
+                {
+                    Error = ex;
+                }
             }
 
             // Authorization is only offered when adding; an edited timeline reuses the key it
@@ -202,6 +209,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         /// </summary>
         async void OnAuthorize()
         {
+            // An earlier attempt's error is cleared without a dialog, so that a successful retry
+            // reads as connected.
+            _error = null;
+
             try
             {
                 IsRefreshing = true;
@@ -324,9 +335,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             //
             // Get calendars to show
 
-            var checkedCalendars = CalendarList.Where(c => c.IsChecked).ToArray();
-            // An empty calendar list, which occurs when the list is empty, also stops the save
-            // here.
+            var checkedCalendars = (CalendarList ?? Array.Empty<GoogleCalendarListItem>()).Where(c => c.IsChecked).ToArray();
+            // An empty calendar list, or none when the refresh failed, also stops the save here.
             if (checkedCalendars.Any() == false)
             {
                 // Reported through Error so the user sees the dialog, and the status panel is
