@@ -88,9 +88,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     //Ignore the exception. User has none categories.
                 }
 
-                // The items Find returns are checked again against the range below before any is
-                // used.
-                var eventFilter = "[Start] > '" + to.ToString("g") + "' OR [End] < '" + from.ToString("g") + "'";
+                // Finds the items that overlap the range; they are checked again against the range
+                // below before any is used.
+                var eventFilter = "[Start] <= '" + to.ToString("g") + "' AND [End] >= '" + from.ToString("g") + "'";
 
                 foreach (var calendar in outlookCalendars)
                 {
@@ -135,9 +135,10 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
                         // Timed items must overlap the range and have a positive length; all-day
                         // items qualify when they start on or before the shifted start day of
-                        // from.
+                        // from and end after it.
                         if (!allDayEvent && startTime <= to && endTime >= from && startTime < endTime ||
-                            allDayEvent && DateTimeHelper.FromUnshiftedDateTime(startTime) <= from.AsStartDate(dayStartShift))
+                            allDayEvent && DateTimeHelper.FromUnshiftedDateTime(startTime) <= from.AsStartDate(dayStartShift)
+                                && DateTimeHelper.FromUnshiftedDateTime(endTime) > from.AsStartDate(dayStartShift))
                         {
                             var title = InvokeMember(item, "Subject", BindingFlags.GetProperty).ToString();
 
