@@ -77,7 +77,7 @@ public class VisioRetriever : DocumentRetreiverBase
                 DocumentName = fullName
             };
 
-            documentInfo.DocumentType = "Template";
+            documentInfo.DocumentType = "File";
         }
         finally
         {
