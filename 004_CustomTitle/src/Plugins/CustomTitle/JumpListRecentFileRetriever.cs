@@ -82,6 +82,8 @@ namespace Plugins.CustomTitle
         private (string AppId, string Path, DateTimeOffset? LastModified) _get(AutomaticDestinationWithTimestamp jumpList, string fileName)
         {
             UpdateCache(jumpList);
+            // UpdateCache puts a reloaded copy in the cache when the file changed; search that copy.
+            jumpList = cache.GetValueOrDefault(jumpList.AutomaticDestination.AppId.AppId) ?? jumpList;
             var file = GetFromCache(fileName, [jumpList]);
             if (!file.IsNull())
             {
